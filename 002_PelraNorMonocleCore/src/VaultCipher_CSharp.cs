@@ -4,14 +4,6 @@ using System.Security.Cryptography;
 
 namespace PelraNor.Monocle.Core;
 
-/// <summary>Vault-cipher failure kinds.</summary>
-public enum VaultCipherErrorKind
-{
-    UnsupportedVersion,
-    AuthenticationFailed,
-    MalformedEnvelope,
-}
-
 public sealed class VaultCipherException(
     VaultCipherErrorKind kind,
     byte version = 0)
@@ -175,15 +167,6 @@ public sealed class AesGcmVaultCipher : IVaultCipher
 public sealed class InstallKeyException(int byteCount) : Exception("corruptKeyFile(byteCount: " + byteCount + ")")
 {
     public int ByteCount { get; } = byteCount;
-}
-
-/// <summary>
-/// Platform key protection seam (Windows DPAPI).
-/// </summary>
-public interface IInstallKeyProtector
-{
-    byte[] Protect(byte[] key);
-    byte[] Unprotect(byte[] wrapped);
 }
 
 /// <summary>
