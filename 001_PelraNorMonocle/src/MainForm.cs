@@ -223,9 +223,9 @@ namespace PelraNor.Monocle
         {
             var result = MessageBox.Show(this, GrantPromptCopy.Body(origin, null, false), GrantPromptCopy.Title(origin),
                 MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-            // Any result other than Yes or No, including closing the dialog, counts as Canceled.
-            return result == DialogResult.Yes ? GrantAnswer.Grant
-                : result == DialogResult.No ? GrantAnswer.Deny : GrantAnswer.Canceled;
+            // Any result other than Yes or No, including closing the dialog, counts as Dismissed.
+            return result == DialogResult.Yes ? GrantAnswer.Granted
+                : result == DialogResult.No ? GrantAnswer.Declined : GrantAnswer.Dismissed;
         }
 
         /// <summary>Detailed asker (lineage + REFUSED EARLIER signals) — same three answers, richer copy.</summary>
@@ -234,8 +234,8 @@ namespace PelraNor.Monocle
             var result = MessageBox.Show(this,
                 GrantPromptCopy.Body(prompt.Origin, prompt.InitiatedFromOrigin, prompt.RefusedEarlier),
                 GrantPromptCopy.Title(prompt.Origin), MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-            return result == DialogResult.Yes ? GrantAnswer.Grant
-                : result == DialogResult.No ? GrantAnswer.Deny : GrantAnswer.Canceled;
+            return result == DialogResult.Yes ? GrantAnswer.Granted
+                : result == DialogResult.No ? GrantAnswer.Declined : GrantAnswer.Dismissed;
         }
 
         private void InitializeCore()
@@ -417,7 +417,7 @@ namespace PelraNor.Monocle
                     e.Cancel = true;
                     // A cancelled prompt records no decision, so the status text must not claim a
                     // sealed refusal.
-                    SetStatus(gate.ReasonCode == RefusalReason.MandatePromptCanceled
+                    SetStatus(gate.ReasonCode == RefusalReason.PromptDismissed
                         ? RefusalCopy.Headline(gate.ReasonCode) + " Nothing was loaded, and no decision was recorded."
                         : RefusalCopy.Headline(gate.ReasonCode) + " The refusal is sealed in your receipt journal.");
                     // The blocked page is shown for the origin only, not the full URI that was
@@ -478,9 +478,9 @@ namespace PelraNor.Monocle
                         // The core may classify a failed navigation as a refusal or as an
                         // unanswered prompt. Only the remaining cases are reported as network
                         // failures.
-                        SetStatus(failed.OperationClass == OperationClass.RefusedByDefault
+                        SetStatus(failed.OperationClass == OperationClass.Refusal
                             ? "Navigation blocked for " + url + " — no mandate in force, nothing was fetched; sealed as a refusal (receipt #" + failed.Sequence + ")."
-                            : failed.OperationClass == OperationClass.MandatePromptCanceled
+                            : failed.OperationClass == OperationClass.PromptDismissed
                             ? "Navigation blocked for " + url + " — the mandate prompt went unanswered; nothing was fetched and no decision was recorded (receipt #" + failed.Sequence + ")."
                             : "Navigation failed (" + e.WebErrorStatus.ToString() + ") for " + url);
                     }
@@ -518,7 +518,7 @@ namespace PelraNor.Monocle
                         // which ReloadOrRetry compares against the address bar.
                         SetStatus("Loaded " + url + " — receipt #" + receipt.Sequence + " sealed (journal head " + receipt.Seal.Substring(0, 12) + "…)");
                     }
-                    else if (receipt.OperationClass == OperationClass.MandatePromptCanceled)
+                    else if (receipt.OperationClass == OperationClass.PromptDismissed)
                     {
                         SetStatus("Blocked — nothing was fetched from " + url +
                             ". The mandate prompt went unanswered, so no decision was recorded (receipt #" + receipt.Sequence + ").");
@@ -540,7 +540,7 @@ namespace PelraNor.Monocle
                             _shownUri = url;
                             SetStatus("Loaded " + url + " — receipt #" + receipt.Sequence + " sealed; page bytes unavailable in shell, named in the receipt.");
                         }
-                        else if (receipt.OperationClass == OperationClass.MandatePromptCanceled)
+                        else if (receipt.OperationClass == OperationClass.PromptDismissed)
                         {
                             SetStatus("Blocked — nothing was fetched from " + url +
                                 ". The mandate prompt went unanswered, so no decision was recorded (receipt #" + receipt.Sequence + ").");
@@ -613,7 +613,7 @@ namespace PelraNor.Monocle
                 SetStatus("No mandate granted for " + origin + ". The site stays blocked until you grant it — the Mandate button asks again.");
                 // A declined or cancelled grant shows the same blocked page that a gated
                 // navigation would show.
-                ShowBlockedPage(origin, RefusalReason.NoMandate, _session.WasRefusedEarlier(origin));
+                ShowBlockedPage(origin, RefusalReason.NoMandateInForce, _session.WasRefusedEarlier(origin));
             }
         }
 
@@ -695,6 +695,19 @@ namespace PelraNor.Monocle
             else if (e.Alt && e.KeyCode == Keys.Left && _web.CoreWebView2.CanGoBack) { _web.CoreWebView2.GoBack(); e.SuppressKeyPress = true; }
             else if (e.Alt && e.KeyCode == Keys.Right && _web.CoreWebView2.CanGoForward) { _web.CoreWebView2.GoForward(); e.SuppressKeyPress = true; }
             else if (e.Control && e.KeyCode == Keys.L) { _address.Focus(); _address.SelectAll(); e.SuppressKeyPress = true; }
+        }
+
+        /// <summary>Mono takes Alt+Left/Right as dialog keys that move the focus, so they never reach
+        /// MainForm_KeyDown; they are handed to it here.</summary>
+        protected override bool ProcessDialogKey(Keys keyData)
+        {
+            if (keyData == (Keys.Alt | Keys.Left) || keyData == (Keys.Alt | Keys.Right))
+            {
+                var e = new KeyEventArgs(keyData);
+                MainForm_KeyDown(this, e);
+                if (e.SuppressKeyPress) return true;
+            }
+            return base.ProcessDialogKey(keyData);
         }
 
         /// <summary>WebView2 runtime currency floor — outdated runtime is flagged, never hidden and never blocks navigation.</summary>
