@@ -409,9 +409,9 @@ namespace PelraNor.Monocle
                 // user asked for, so a download reached through redirects is sealed against where
                 // the chain began.
                 if (!e.IsRedirected) _chainStartUri = e.Uri;
-                // For a redirect the page currently shown is passed as the initiator. For a fresh
-                // navigation null is passed, so the gate treats it as having no initiating page.
-                GateResult gate = _session.GateNavigation(e.Uri, e.IsRedirected ? _web.Source?.ToString() ?? "" : null);
+                // For a redirect the address the chain began with is passed as the initiator. For a
+                // fresh navigation null is passed, so the gate treats it as having no initiating page.
+                GateResult gate = _session.GateNavigation(e.Uri, e.IsRedirected ? _chainStartUri : null);
                 if (gate.Decision != NavigationDecision.Allow)
                 {
                     e.Cancel = true;
