@@ -35,6 +35,7 @@ namespace PelraNor.Monocle
         private MonocleSession? _session;
         private string? _sessionError;
         private string? _navigationUri;
+        private ulong _navigationId;
         private bool _splashCompleted;
         private bool _homeNavigationPending;
         private string? _downloadSealedUri;
@@ -405,6 +406,7 @@ namespace PelraNor.Monocle
                     return;
                 }
                 _navigationUri = e.Uri;
+                _navigationId = e.NavigationId;
                 // Only a fresh navigation sets the chain start. Redirect hops keep the URI the
                 // user asked for, so a download reached through redirects is sealed against where
                 // the chain began.
@@ -451,8 +453,11 @@ namespace PelraNor.Monocle
         private async void Core_NavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
         {
             UpdateNavButtons();
-            // Read and clear the per-navigation state before any early return, so a stale URI or
-            // chain start never carries over into the next navigation's receipt.
+            // An older navigation that a newer one aborted completes after the newer one started:
+            // the per-navigation state below is the newer one's, so it is left for its completion.
+            if (e.NavigationId != _navigationId) return;
+            // Read and clear the per-navigation state before any other early return, so a stale
+            // URI or chain start never carries over into the next navigation's receipt.
             string? url = _navigationUri;
             _navigationUri = null;
             _chainStartUri = null;

@@ -58,16 +58,18 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2NavigationStartingEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationStartingEventArgs(string uri, bool isRedirected) { Uri = uri; IsRedirected = isRedirected; }
+        internal CoreWebView2NavigationStartingEventArgs(string uri, bool isRedirected, ulong navigationId) { Uri = uri; IsRedirected = isRedirected; NavigationId = navigationId; }
         public string Uri { get; }
+        public ulong NavigationId { get; }
         public bool IsRedirected { get; }
         public bool Cancel { get; set; }
     }
 
     public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess, CoreWebView2WebErrorStatus status) { IsSuccess = isSuccess; WebErrorStatus = status; }
+        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess, CoreWebView2WebErrorStatus status, ulong navigationId) { IsSuccess = isSuccess; WebErrorStatus = status; NavigationId = navigationId; }
         public bool IsSuccess { get; }
+        public ulong NavigationId { get; }
         public CoreWebView2WebErrorStatus WebErrorStatus { get; }
     }
 
@@ -113,6 +115,7 @@ namespace Microsoft.Web.WebView2.Core
         private readonly List<string> _history = new List<string>();
         private int _index = -1;
         private int _generation;
+        private ulong _loading;
         private string _markup = "";
 
         internal CoreWebView2(Action<string> show, SynchronizationContext ui)
@@ -156,9 +159,18 @@ namespace Microsoft.Web.WebView2.Core
         private async void Run(string uri, int? historyIndex)
         {
             var generation = ++_generation;
-            var starting = new CoreWebView2NavigationStartingEventArgs(uri, false);
+            var id = (ulong)generation;
+            var starting = new CoreWebView2NavigationStartingEventArgs(uri, false, id);
             NavigationStarting?.Invoke(this, starting);
+            // An older navigation still loading is superseded and ends as aborted, after this start.
+            if (_loading != 0 && _loading < id)
+            {
+                var aborted = _loading;
+                _loading = 0;
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, CoreWebView2WebErrorStatus.OperationCanceled, aborted));
+            }
             if (starting.Cancel || generation != _generation) return;
+            _loading = id;
             var current = uri;
             string markup;
             try
@@ -178,7 +190,7 @@ namespace Microsoft.Web.WebView2.Core
                         {
                             if (hops == 20) { Fail(current, historyIndex, CoreWebView2WebErrorStatus.RedirectFailed); return; }
                             current = new Uri(new Uri(current), location).ToString();
-                            var hop = new CoreWebView2NavigationStartingEventArgs(current, true);
+                            var hop = new CoreWebView2NavigationStartingEventArgs(current, true, id);
                             NavigationStarting?.Invoke(this, hop);
                             if (hop.Cancel || generation != _generation) return;
                             continue;
@@ -187,7 +199,8 @@ namespace Microsoft.Web.WebView2.Core
                         {
                             // This stand-in saves no downloads: the navigation ends there either way.
                             DownloadStarting?.Invoke(this, new CoreWebView2DownloadStartingEventArgs(new CoreWebView2DownloadOperation(current)));
-                            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, CoreWebView2WebErrorStatus.OperationCanceled));
+                            _loading = 0;
+                            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, CoreWebView2WebErrorStatus.OperationCanceled, id));
                             return;
                         }
                         if (!response.IsSuccessStatusCode)
@@ -229,7 +242,9 @@ namespace Microsoft.Web.WebView2.Core
             DocumentTitle = title.Success ? WebUtility.HtmlDecode(title.Groups[1].Value).Trim() : "";
             DocumentTitleChanged?.Invoke(this, new object());
             _show(text);
-            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(failure == null, failure ?? CoreWebView2WebErrorStatus.Unknown));
+            _loading = 0;
+            // Only the current navigation commits, so its id is the current generation.
+            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(failure == null, failure ?? CoreWebView2WebErrorStatus.Unknown, (ulong)_generation));
         }
 
         /// <summary>Shows the error page for the failed address, as the built-in error page does.</summary>
