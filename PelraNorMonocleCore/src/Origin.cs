@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace PelraNor.Monocle.Core;
 
 /// <summary>
-/// R-72 / P-34: Canonical, per-origin extraction of an absolute URL string.
+/// Canonical, per-origin extraction of an absolute URL string.
 /// </summary>
 public static class Origin
 {
@@ -103,7 +103,7 @@ public static class Origin
         }
     }
 
-    /// <summary>R-33: Addresses a Grant may admit — http(s) scheme AND a host.</summary>
+    /// <summary>Addresses a Grant may admit — http(s) scheme AND a host.</summary>
     public static bool IsGrantableScope(string urlString)
     {
         ParseUrl(WhatwgNormalized(urlString), out var scheme, out var host, out _);

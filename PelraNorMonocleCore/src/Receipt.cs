@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace PelraNor.Monocle.Core;
 
 /// <summary>
-/// R-71 / P-33: A Monocle receipt. The journal is a compact seal chain.
+/// A Monocle receipt. The journal is a compact seal chain.
 /// A receipt is a sealed event: sequence, page URL, bytes hash, fetch
 /// time, optional mandate, operation class, detail, previous seal and
 /// its own seal.
@@ -19,10 +19,10 @@ public sealed class Receipt : IEquatable<Receipt>
     public OperationClass OperationClass { get; }
     public IReadOnlyDictionary<string, string> Detail { get; }
 
-    /// <summary>R-71: Hash of the previous receipt, chaining events.</summary>
+    /// <summary>Hash of the previous receipt, chaining events.</summary>
     public string PreviousHash { get; }
 
-    /// <summary>R-71: This receipt's own seal.</summary>
+    /// <summary>This receipt's own seal.</summary>
     public string Seal { get; }
 
     public Receipt(

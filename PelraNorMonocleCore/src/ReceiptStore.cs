@@ -28,7 +28,7 @@ public sealed class ChainVerification(
 }
 
 /// <summary>
-/// R-71 / P-33: Append-only receipt journal with a hash-chained seal log.
+/// Append-only receipt journal with a hash-chained seal log.
 /// Every authority-relevant event gets a sealed receipt with a monotonic
 /// sequence and a link to the previous receipt's seal.
 /// </summary>
@@ -179,7 +179,7 @@ public sealed class ReceiptStore
     }
 
     /// <summary>
-    /// Verify the chain is intact <i>and</i> anchored at the
+    /// Verify the chain is intact <i>and</i> anchored at the
     /// externally held head. A tamper that rewrites the whole log forward
     /// consistently still verifies on its own (<see cref="Verify"/>
     /// recomputes the chain as stored); it cannot forge a match against an
@@ -208,7 +208,7 @@ public sealed class ReceiptStore
         return false;
     }
 
-    /// <summary>R-71: Run the chain self-check at launch and append the result.</summary>
+    /// <summary>Run the chain self-check at launch and append the result.</summary>
     public ChainVerification VerifyAtLaunch()
     {
         // Verification runs before the launch receipt is appended, so the result describes the
@@ -331,7 +331,7 @@ public sealed class ReceiptStore
     }
 
     /// <summary>
-    /// Import the NDJSON into a fresh store (trusted backup restore),
+    /// Import the NDJSON into a fresh store (trusted backup restore),
     /// verify the chain, and — when supplied — check the recomputed head.
     /// Throws <see cref="JournalImportException"/> on any non-verifying input.
     /// </summary>
@@ -368,7 +368,7 @@ public sealed class ReceiptStore
     }
 }
 
-/// <summary>R-76 import rejection kinds.</summary>
+/// <summary>Import rejection kinds.</summary>
 public sealed class JournalImportException(string kind, int sequence, string? expected, string? actual)
     : Exception(kind + (kind == "chainMismatch"
         ? "(sequence: " + sequence + ")"

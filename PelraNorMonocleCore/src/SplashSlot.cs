@@ -3,7 +3,7 @@ using System;
 namespace PelraNor.Monocle.Core;
 
 /// <summary>
-/// R-11/12/13: the version label of the start page's splash slot, as a
+/// The version label of the start page's splash slot, as a
 /// pure core value.
 /// </summary>
 public static class SplashSlot

@@ -26,7 +26,7 @@ public static class HmacSha256
 }
 
 /// <summary>
-/// HKDF (RFC 5869) over HMAC-SHA256 with the empty-salt
+/// HKDF (RFC 5869) over HMAC-SHA256 with the empty-salt
 /// convention.
 /// </summary>
 public static class HkdfSha256
@@ -72,7 +72,7 @@ public static class HkdfSha256
 }
 
 /// <summary>
-/// Envelope encryption for the key-grant vault — AES-GCM,
+/// Envelope encryption for the key-grant vault — AES-GCM,
 /// versioned v1 envelope, 12-byte nonce, 16-byte tag.
 ///
 /// Envelope v1:
@@ -89,7 +89,7 @@ public sealed class AesGcmVaultCipher : IVaultCipher
 
     public string CipherIdentifier => "aes-gcm";
 
-    /// <summary>R-62: Keys must be exactly 128/192/256 bits — anything else hashes to 32.</summary>
+    /// <summary>Keys must be exactly 128/192/256 bits — anything else hashes to 32.</summary>
     internal static byte[] NormalizedKey(byte[] key)
     {
         // Valid AES key sizes pass unchanged, so a 32-byte derived key is used as is and other
@@ -163,7 +163,7 @@ public sealed class AesGcmVaultCipher : IVaultCipher
     }
 }
 
-/// <summary>R-55/R-56: Install-key failures.</summary>
+/// <summary>Install-key failures.</summary>
 public sealed class InstallKeyException(int byteCount) : Exception("corruptKeyFile(byteCount: " + byteCount + ")")
 {
     public int ByteCount { get; } = byteCount;
