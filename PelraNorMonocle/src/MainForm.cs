@@ -782,8 +782,8 @@ namespace PelraNor.Monocle
             dialog.Size = new Size(880, 540);
             dialog.MinimumSize = new Size(660, 380);
             dialog.Font = new Font("Segoe UI", 9f);
-            dialog.BackColor = Color.FromArgb(10, 26, 38);
-            dialog.ForeColor = Color.FromArgb(220, 235, 245);
+            dialog.BackColor = GlassTheme.NavyDeep;
+            dialog.ForeColor = GlassTheme.TextBright;
 
             var header = new Label
             {
@@ -791,7 +791,7 @@ namespace PelraNor.Monocle
                 Text = store.Count + " receipts · " + chainLine
             };
             var filterLabel = new Label { Dock = DockStyle.Left, Width = 108, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(10, 0, 0, 0), Text = "Filter by origin:" };
-            var filterBox = new TextBox { Dock = DockStyle.Fill, BackColor = Color.FromArgb(16, 40, 56), ForeColor = Color.FromArgb(220, 235, 245), BorderStyle = BorderStyle.FixedSingle };
+            var filterBox = new TextBox { Dock = DockStyle.Fill, BackColor = GlassTheme.Navy, ForeColor = GlassTheme.TextBright, BorderStyle = BorderStyle.FixedSingle };
             var filterRow = new Panel { Dock = DockStyle.Top, Height = 30 };
             filterRow.Controls.Add(filterBox);
             filterRow.Controls.Add(filterLabel);
@@ -804,7 +804,7 @@ namespace PelraNor.Monocle
                 GridLines = true,
                 ShowItemToolTips = true,
                 BackColor = Color.FromArgb(13, 32, 46),
-                ForeColor = Color.FromArgb(220, 235, 245)
+                ForeColor = GlassTheme.TextBright
             };
             list.Columns.Add("#", 44);
             list.Columns.Add("Time (UTC)", 150);

@@ -146,7 +146,7 @@ public sealed class MandateManager
         {
             _store.Append(pageURL, bytesHash, null, OperationClass.Refusal, new Dictionary<string, string>
             {
-                ["reason"] = "no-mandate-in-force",
+                ["reason"] = ReasonCodes.NoMandateInForce,
                 ["entry"] = GrantEntryNames.ToRaw(entry),
             });
             return AuthorizeResult.Failure(new MandateError(MandateErrorKind.NoMandateInForce, null, null));
@@ -173,7 +173,7 @@ public sealed class MandateManager
         {
             _store.Append(pageURL, bytesHash, grantClassMiss.Id, OperationClass.Refusal, new Dictionary<string, string>
             {
-                ["reason"] = "grant-class-missing",
+                ["reason"] = ReasonCodes.GrantClassMissing,
                 ["entry"] = GrantEntryNames.ToRaw(entry),
             });
             return AuthorizeResult.Failure(new MandateError(MandateErrorKind.GrantClassMissing, entry, null));
@@ -183,14 +183,14 @@ public sealed class MandateManager
         {
             _store.Append(pageURL, bytesHash, candidates[0].Id, OperationClass.Refusal, new Dictionary<string, string>
             {
-                ["reason"] = "mandate-revoked",
+                ["reason"] = ReasonCodes.MandateRevoked,
                 ["entry"] = GrantEntryNames.ToRaw(entry),
             });
             return AuthorizeResult.Failure(new MandateError(MandateErrorKind.Revoked, null, null));
         }
         _store.Append(pageURL, bytesHash, candidates[0].Id, OperationClass.Refusal, new Dictionary<string, string>
         {
-            ["reason"] = "mandate-expired",
+            ["reason"] = ReasonCodes.MandateExpired,
             ["entry"] = GrantEntryNames.ToRaw(entry),
         });
         return AuthorizeResult.Failure(new MandateError(MandateErrorKind.Expired, null, null));

@@ -195,7 +195,7 @@ public sealed class MonocleSession : IDisposable
         {
             if (_refusalEcho.TryGetValue(Origin.Of(url), out var prior)) return prior;
             var refusal = Store.Append(url, "", null, OperationClass.Refusal,
-                new Dictionary<string, string> { ["event"] = "navigation-completed-without-mandate", ["reason"] = "no-mandate-in-force" });
+                new Dictionary<string, string> { ["event"] = "navigation-completed-without-mandate", ["reason"] = ReasonCodes.NoMandateInForce });
             _refusalEcho[Origin.Of(url)] = refusal;
             PersistJournal();
             return refusal;
@@ -220,7 +220,7 @@ public sealed class MonocleSession : IDisposable
         {
             if (_refusalEcho.TryGetValue(Origin.Of(url), out var prior)) return prior;
             var refusal = Store.Append(url, "", null, OperationClass.Refusal,
-                new Dictionary<string, string> { ["event"] = "navigation-failed", ["error"] = errorStatus ?? "", ["reason"] = "no-mandate-in-force" });
+                new Dictionary<string, string> { ["event"] = "navigation-failed", ["error"] = errorStatus ?? "", ["reason"] = ReasonCodes.NoMandateInForce });
             _refusalEcho[Origin.Of(url)] = refusal;
             PersistJournal();
             return refusal;

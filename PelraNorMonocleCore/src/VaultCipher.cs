@@ -334,9 +334,9 @@ public sealed class VaultEnvironment
         var root = keyStore.LoadOrCreateInstallKey();
         return new VaultEnvironment(
             new AesGcmVaultCipher(),
-            HkdfSha256.Derive(root, null, System.Text.Encoding.UTF8.GetBytes("monocle/vault")),
-            HkdfSha256.Derive(root, null, System.Text.Encoding.UTF8.GetBytes("monocle/page-witness")),
-            HkdfSha256.Derive(root, null, System.Text.Encoding.UTF8.GetBytes("monocle/apply-assist")));
+            HkdfSha256.Derive(root, null, System.Text.Encoding.UTF8.GetBytes(StoreKeyInfo.Vault)),
+            HkdfSha256.Derive(root, null, System.Text.Encoding.UTF8.GetBytes(StoreKeyInfo.PageWitness)),
+            HkdfSha256.Derive(root, null, System.Text.Encoding.UTF8.GetBytes(StoreKeyInfo.ApplyAssist)));
     }
 
     public KeyGrantVault MakeVault(ReceiptStore store)
