@@ -555,9 +555,9 @@ namespace PelraNor.Monocle
                             SetStatus("Blocked — nothing was fetched from " + url + ". The refusal is sealed as receipt #" + receipt.Sequence + "; the page shown did not change.");
                         }
                     }
-                    catch (System.Exception writeError2)
+                    catch (System.Exception writeError)
                     {
-                        SetStatus("Receipt journal write failed: " + writeError2.Message);
+                        SetStatus("Receipt journal write failed: " + writeError.Message);
                     }
                 }
             }

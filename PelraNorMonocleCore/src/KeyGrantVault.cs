@@ -136,10 +136,10 @@ public sealed class KeyGrantVault
         // Entries are compared by position, which holds because encoding and decoding preserve
         // list order.
         byte[] plain = EncodeEntries(_entries);
-        byte[] sealed0 = newCipher.Encrypt(plain, newKey);
+        byte[] resealed = newCipher.Encrypt(plain, newKey);
         // Verify the sealed bytes round-trip BEFORE adopting: copy, verify,
         // replace — a failed verify leaves the old cipher in place.
-        List<VaultEntry> reread = DecodeEntries(newCipher.Decrypt(sealed0, newKey));
+        List<VaultEntry> reread = DecodeEntries(newCipher.Decrypt(resealed, newKey));
         // Any mismatch is reported as AuthenticationFailed, and the fields are not yet reassigned,
         // so the vault keeps its old cipher and key.
         if (reread.Count != _entries.Count) throw new VaultCipherException(VaultCipherErrorKind.AuthenticationFailed, 0);
@@ -255,9 +255,9 @@ public sealed class Mandate : IEquatable<Mandate>
     }
 
     /// <summary>
-    /// Membership check on the stored set; the copy does not change the result.
+    /// Membership check on the stored set.
     /// </summary>
-    public bool HasGrant(GrantEntry e) => new HashSet<GrantEntry>(Grants).Contains(e);
+    public bool HasGrant(GrantEntry e) => Grants.Contains(e);
 
     public bool Validate()
     {
